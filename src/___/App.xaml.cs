@@ -1,0 +1,5 @@
+namespace ZalvoTia;
+
+public partial class App
+{
+}
