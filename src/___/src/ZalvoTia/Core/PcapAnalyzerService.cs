@@ -339,7 +339,9 @@ public sealed class PcapAnalyzerService
             issues.Add("未发现明显异常。");
         }
 
-        call.AudioVerdict = call.CommonCodecs.Count == 0 ? "异常：无共同编码（大概率无声）"
+        call.AudioVerdict = call.Answer == null ? "未建立：未收到 200 OK/SDP Answer"
+            : call.Offer?.AudioPort == 0 || call.Answer.AudioPort == 0 ? "未建立：媒体被拒绝（SDP端口为0）"
+            : call.CommonCodecs.Count == 0 ? "异常：无共同编码（大概率无声）"
             : rtpAtoB == 0 && rtpBtoA == 0 ? "异常：双向无RTP（无声）"
             : rtpAtoB == 0 || rtpBtoA == 0 ? "异常：单向RTP（单通）"
             : "正常：双向RTP存在（应可通话）";
