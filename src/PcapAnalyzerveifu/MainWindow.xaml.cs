@@ -274,7 +274,7 @@ public partial class MainWindow : Window
         try
         {
             var codec = row.Context.CommonCodecs.FirstOrDefault() ?? "PCMA";
-            var flow = row.Context.RtpAtoB?.PacketCount >= row.Context.RtpBtoA?.PacketCount
+            var flow = (row.Context.RtpAtoB?.PacketCount ?? 0) >= (row.Context.RtpBtoA?.PacketCount ?? 0)
                 ? row.Context.RtpAtoB
                 : row.Context.RtpBtoA;
 
@@ -312,7 +312,7 @@ public partial class MainWindow : Window
         try
         {
             var codec = row.Context.CommonCodecs.FirstOrDefault() ?? "PCMA";
-            var flow = row.Context.RtpAtoB?.PacketCount >= row.Context.RtpBtoA?.PacketCount
+            var flow = (row.Context.RtpAtoB?.PacketCount ?? 0) >= (row.Context.RtpBtoA?.PacketCount ?? 0)
                 ? row.Context.RtpAtoB
                 : row.Context.RtpBtoA;
 
