@@ -30,7 +30,7 @@ public class PcapAnalyzerServiceTests : IDisposable
     }
 
     [Fact]
-    public void Analyze_Verdicts_OneWayNoCodecUnansweredRejectedAndNormal()
+    public void Analyze_Verdicts_OneWayNoCodecUnansweredRejectedNormalAndHostnameMedia()
     {
         var path = new CaptureBuilder()
             .Call("one-way", "13800000001", 4000, [8], 5000, [8])
@@ -39,19 +39,23 @@ public class PcapAnalyzerServiceTests : IDisposable
             .RtpStream("10.0.0.1:4002", "10.0.0.2:5002", 5)
             .RtpStream("10.0.0.2:5002", "10.0.0.1:4002", 5)
             .Call("unanswered", "13800000003", 4004, [8], null, [])
+            .Sip(CaptureBuilder.CalleeSip, CaptureBuilder.CallerSip, "SIP/2.0 200 OK", "unanswered", "13800000003", "2 CANCEL")
             .Call("rejected", "13800000004", 4006, [8], 0, [8])
             .Call("normal", "13800000005", 4008, [0], 5008, [0])
             .RtpStream("10.0.0.1:4008", "10.0.0.2:5008", 5, 0)
             .RtpStream("10.0.0.2:5008", "10.0.0.1:4008", 5, 0)
+            .Sip(CaptureBuilder.CallerSip, CaptureBuilder.CalleeSip, "INVITE sip:13800000006@10.0.0.2 SIP/2.0", "hostname", "13800000006", "1 INVITE", CaptureBuilder.Sdp("media.example.com", 4010, 8))
+            .Sip(CaptureBuilder.CalleeSip, CaptureBuilder.CallerSip, "SIP/2.0 200 OK", "hostname", "13800000006", "1 INVITE", CaptureBuilder.Sdp("10.0.0.2", 5010, 8))
             .Save(Path.Combine(_dir, "verdicts.pcap"));
 
         var verdicts = _service.Analyze(path, null, false).Calls.ToDictionary(c => c.CallId, c => c.AudioVerdict);
 
         Assert.Contains("单通", verdicts["one-way"]);
         Assert.Contains("无共同编码", verdicts["no-codec"]);
-        Assert.Contains("未建立", verdicts["unanswered"]);
+        Assert.Equal("未建立：未收到 200 OK/SDP Answer", verdicts["unanswered"]);
         Assert.Contains("被拒绝", verdicts["rejected"]);
         Assert.Contains("正常", verdicts["normal"]);
+        Assert.Contains("双向无RTP", verdicts["hostname"]);
     }
 
     [Fact]

@@ -238,13 +238,14 @@ public sealed class PcapAnalyzerService
 
     private static void EvaluateRtpForCall(CallContext call, IDictionary<FlowKey, RtpFlowStat> rtpFlows)
     {
-        if (call.Offer?.AudioAddress == null || call.Answer?.AudioAddress == null || call.Offer.AudioPort <= 0 || call.Answer.AudioPort <= 0)
+        if (call.Offer?.AudioAddress == null || call.Answer?.AudioAddress == null || call.Offer.AudioPort <= 0 || call.Answer.AudioPort <= 0
+            || !IPAddress.TryParse(call.Offer.AudioAddress, out var offerAddress) || !IPAddress.TryParse(call.Answer.AudioAddress, out var answerAddress))
         {
             return;
         }
 
-        var a = new IPEndPoint(IPAddress.Parse(call.Offer.AudioAddress), call.Offer.AudioPort);
-        var b = new IPEndPoint(IPAddress.Parse(call.Answer.AudioAddress), call.Answer.AudioPort);
+        var a = new IPEndPoint(offerAddress, call.Offer.AudioPort);
+        var b = new IPEndPoint(answerAddress, call.Answer.AudioPort);
 
         if (rtpFlows.TryGetValue(new FlowKey(a, b), out var ab))
         {
@@ -505,7 +506,7 @@ public sealed class PcapAnalyzerService
         if (bodyStart < lines.Length)
         {
             var sdp = string.Join("\n", lines.Skip(bodyStart)).Trim();
-            parsed.Sdp = sdp;
+            parsed.Sdp = sdp.Length > 0 ? sdp : null;
         }
 
         return true;
