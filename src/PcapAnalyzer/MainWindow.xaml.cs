@@ -435,13 +435,12 @@ public partial class MainWindow : Window
 
     private static Paragraph SectionTitle(string text)
     {
-        var p = new Paragraph(new Run(text))
+        return new Paragraph(new Run(text))
         {
             Margin = new Thickness(0, 8, 0, 4),
             FontWeight = FontWeights.Bold,
             Foreground = new SolidColorBrush(Color.FromRgb(30, 64, 175))
         };
-        return p;
     }
 
     private static Paragraph Kv(string key, string value)

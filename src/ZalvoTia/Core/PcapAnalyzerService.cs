@@ -94,8 +94,8 @@ public sealed class PcapAnalyzerService
             return;
         }
 
-        var src = new IPEndPoint(IPAddress.Parse(ip.SourceAddress.ToString()), udp.SourcePort);
-        var dst = new IPEndPoint(IPAddress.Parse(ip.DestinationAddress.ToString()), udp.DestinationPort);
+        var src = new IPEndPoint(ip.SourceAddress, udp.SourcePort);
+        var dst = new IPEndPoint(ip.DestinationAddress, udp.DestinationPort);
 
         if (LooksLikeSip(payload))
         {
@@ -150,8 +150,8 @@ public sealed class PcapAnalyzerService
             return;
         }
 
-        var src = new IPEndPoint(IPAddress.Parse(ip.SourceAddress.ToString()), tcp.SourcePort);
-        var dst = new IPEndPoint(IPAddress.Parse(ip.DestinationAddress.ToString()), tcp.DestinationPort);
+        var src = new IPEndPoint(ip.SourceAddress, tcp.SourcePort);
+        var dst = new IPEndPoint(ip.DestinationAddress, tcp.DestinationPort);
         ProcessSipText(text, src, dst, ts, calls);
     }
 
@@ -162,10 +162,10 @@ public sealed class PcapAnalyzerService
             return;
         }
 
-        if (!calls.TryGetValue(parsed.CallId!, out var call))
+        if (!calls.TryGetValue(parsed.CallId, out var call))
         {
-            call = new CallContext { CallId = parsed.CallId! };
-            calls[parsed.CallId!] = call;
+            call = new CallContext { CallId = parsed.CallId };
+            calls[parsed.CallId] = call;
         }
 
         call.SipMessages.Add(new SipObservedMessage
