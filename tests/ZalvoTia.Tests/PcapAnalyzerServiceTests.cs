@@ -48,11 +48,13 @@ public class PcapAnalyzerServiceTests : IDisposable
             .Sip(CaptureBuilder.CalleeSip, CaptureBuilder.CallerSip, "SIP/2.0 200 OK", "hostname", "13800000006", "1 INVITE", CaptureBuilder.Sdp("10.0.0.2", 5010, 8))
             .Save(Path.Combine(_dir, "verdicts.pcap"));
 
-        var verdicts = _service.Analyze(path, null, false).Calls.ToDictionary(c => c.CallId, c => c.AudioVerdict);
+        var calls = _service.Analyze(path, null, false).Calls.ToDictionary(c => c.CallId);
+        var verdicts = calls.ToDictionary(c => c.Key, c => c.Value.AudioVerdict);
 
         Assert.Contains("单通", verdicts["one-way"]);
         Assert.Contains("无共同编码", verdicts["no-codec"]);
         Assert.Equal("未建立：未收到 200 OK/SDP Answer", verdicts["unanswered"]);
+        Assert.DoesNotContain("仅单向RTP，疑似单通。", calls["unanswered"].Findings);
         Assert.Contains("被拒绝", verdicts["rejected"]);
         Assert.Contains("正常", verdicts["normal"]);
         Assert.Contains("双向无RTP", verdicts["hostname"]);

@@ -307,7 +307,7 @@ public sealed class PcapAnalyzerService
         {
             issues.Add("协商后双向无RTP，可能NAT/防火墙/端口问题。");
         }
-        else if (rtpAtoB == 0 || rtpBtoA == 0)
+        else if (rtpAtoB == 0 ^ rtpBtoA == 0)
         {
             issues.Add("仅单向RTP，疑似单通。");
         }
