@@ -526,6 +526,8 @@ public partial class MainWindow : Window
         if (plotW < 24 || plotH < 24)
             return;
 
+        var first = keys[0];
+        keys = Enumerable.Range(0, (int)(keys[^1] - first).TotalSeconds + 1).Select(i => first.AddSeconds(i)).ToList();
         var ya = keys.Select(k => (double)a.GetValueOrDefault(k)).ToList();
         var yb = keys.Select(k => (double)b.GetValueOrDefault(k)).ToList();
         var max = Math.Max(ya.Max(), yb.Max());
